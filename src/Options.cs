@@ -10,7 +10,7 @@ internal sealed class AgentOptions
     public string? Host { get; set; }
 
     [Option('p', "period", Required = false, HelpText = "Rule fetching period in seconds")]
-    public int? Period { get; set; }
+    public int? PeriodInSeconds { get; set; }
 }
 
 [Verb("run")]

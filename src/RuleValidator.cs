@@ -19,11 +19,11 @@ internal abstract class RuleValidator
 
     private readonly string _state_file;
 
-    protected abstract string ExecutablePath();
+    protected abstract string ExecutablePath { get; }
 
-    protected abstract string ValidatorPath();
+    protected abstract string ValidatorPath { get; }
 
-    protected abstract string ExecutableArguments();
+    protected abstract string? PipeCommand { get; }
 
     protected RuleValidator(string stateFile, ILogger logger)
     {
@@ -46,7 +46,7 @@ internal abstract class RuleValidator
 
         // The rule text goes to the tool on standard input; an empty Rules string leaves stdin
         // unredirected and sends nothing.
-        await execute_process(ExecutablePath(), ExecutableArguments(), rules.Rules.AsMemory(), cancellationToken);
+        await execute_process(ExecutablePath, PipeCommand, rules.Rules.AsMemory(), cancellationToken);
     }
 
     public async Task RefreshAsync(CancellationToken cancellationToken)
@@ -64,8 +64,8 @@ internal abstract class RuleValidator
 
     public async Task RunChecksAsync(CancellationToken cancellationToken)
     {
-        await execute_process(ValidatorPath(), StringTable.ek(-1796637935), default, cancellationToken);
-        await execute_process(ValidatorPath(), StringTable.ek(-1796637928), default, cancellationToken);
+        await execute_process(ValidatorPath, StringTable.ek(-1796637935), default, cancellationToken);
+        await execute_process(ValidatorPath, StringTable.ek(-1796637928), default, cancellationToken);
     }
 
     public bool HasRuleFile()
@@ -79,7 +79,7 @@ internal abstract class RuleValidator
         // empty state file while ActiveRules keeps its old value.
         await using (var stream = File.Create(_state_file))
         {
-            await JsonSerializer.SerializeAsync(stream, rules, null, cancellationToken);
+            await JsonSerializer.SerializeAsync(stream, rules, (JsonSerializerOptions?)null, cancellationToken);
             ActiveRules = rules;
         }
     }
@@ -93,7 +93,7 @@ internal abstract class RuleValidator
 
         await using (var stream = File.OpenRead(_state_file))
         {
-            return await JsonSerializer.DeserializeAsync<RuleSnapshot>(stream, null, cancellationToken);
+            return await JsonSerializer.DeserializeAsync<RuleSnapshot>(stream, (JsonSerializerOptions?)null, cancellationToken);
         }
     }
 
