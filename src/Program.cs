@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Threading.Tasks;
 
 using CommandLine;
@@ -23,14 +24,21 @@ internal static class Program
 
     }
 
-    private static IHostBuilder CreateHostBuilder(string[] args) {
+    internal static IHostBuilder CreateHostBuilder(string[] args) {
         return Host.CreateDefaultBuilder(args)
+            // The program's folder, where `configure` writes, holds the settings wherever it is started from.
+            .UseContentRoot(AppContext.BaseDirectory)
             .UseConsoleLifetime()
             .ConfigureServices((hostContext, services) => {
 
 
 
-                services.AddSingleton<Worker>();
+                services.Configure<AgentConfig>(hostContext.Configuration.GetSection("ClientConfiguration"));
+                services.AddSingleton<IpSetSaver>();
+                services.AddSingleton<IpTablesSaver>();
+                services.AddSingleton<HttpClient>();
+                services.AddSingleton<RuleSyncClient>();
+                services.AddHostedService<RuleUpdateService>();
 
             });
     }
