@@ -56,6 +56,11 @@ internal abstract class RuleValidator
             ActiveRules = await load_state(cancellationToken);
         }
 
+        if (ActiveRules == null)
+        {
+            return;
+        }
+
         await ValidateAsync(ActiveRules, cancellationToken);
         // Rewrites the state file even when it was just loaded, and only after the tool reported
         // no error output.
@@ -115,7 +120,7 @@ internal abstract class RuleValidator
         }
 
         output = new StringBuilder();
-        var process = new Process() { StartInfo = psi };
+        using var process = new Process() { StartInfo = psi };
         // Lines are appended with no separator, so multi-line errors are joined into one string.
         process.ErrorDataReceived += (sender, e) => output.Append(e.Data);
         process.Start();
