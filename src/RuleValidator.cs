@@ -32,8 +32,8 @@ internal abstract class RuleValidator
     }
 
     /// <summary>
-    /// A null rule set is ignored rather than treated as an error, so RefreshAsync with no state
-    /// file does nothing.
+    /// A null rule set is ignored rather than treated as an error; RefreshAsync with no state
+    /// file returns before it gets here.
     /// </summary>
     public async Task ValidateAsync(RuleSnapshot rules, CancellationToken cancellationToken)
     {
