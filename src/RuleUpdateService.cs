@@ -55,20 +55,20 @@ internal sealed class RuleUpdateService : BackgroundService
             try
             {
                 var ruleSet = await _client.FetchRulesAsync(ct);
-                var hostRules = await _client.ApplyRulesAsync(ruleSet, ct);
-                if (hostRules.IpSetResult != _lastIpSetResult ||
-                    hostRules.IpTablesResult != _lastIpTablesResult)
+                var report = await _client.ApplyRulesAsync(ruleSet, ct);
+                if (report.IpSetResult != _lastIpSetResult ||
+                    report.IpTablesResult != _lastIpTablesResult)
                 {
                     // Results equal to the last reported ones are cleared, so the report carries
                     // only changed parts.
-                    if (hostRules.IpSetResult == _lastIpSetResult) hostRules.IpSetResult = null;
-                    if (hostRules.IpTablesResult == _lastIpTablesResult) hostRules.IpTablesResult = null;
+                    if (report.IpSetResult == _lastIpSetResult) report.IpSetResult = null;
+                    if (report.IpTablesResult == _lastIpTablesResult) report.IpTablesResult = null;
 
-                    await _client.ReportStatusAsync(hostRules, ct);
+                    await _client.ReportStatusAsync(report, ct);
                     // Cleared parts keep their previous value. These update only after the report
                     // succeeds, so a failed report is retried next cycle.
-                    _lastIpSetResult = hostRules.IpSetResult ?? _lastIpSetResult;
-                    _lastIpTablesResult = hostRules.IpTablesResult ?? _lastIpTablesResult;
+                    _lastIpSetResult = report.IpSetResult ?? _lastIpSetResult;
+                    _lastIpTablesResult = report.IpTablesResult ?? _lastIpTablesResult;
                 }
             }
             catch (HttpRequestException e)
