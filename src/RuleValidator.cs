@@ -137,13 +137,13 @@ internal abstract class RuleValidator
         // error output.
         await process.WaitForExitAsync(cancellationToken);
 
-        string e_out = output.ToString().Trim();
+        string errorOutput = output.ToString().Trim();
 
         // Any text on stderr, even a warning, makes the call throw after the process has already
         // run.
-        if (!string.IsNullOrWhiteSpace(e_out))
+        if (!string.IsNullOrWhiteSpace(errorOutput))
         {
-            throw new Exception(e_out);
+            throw new Exception(errorOutput);
         }
     }
 }
